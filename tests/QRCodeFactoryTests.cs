@@ -51,9 +51,17 @@ namespace WebClub.QRLib.Tests
             string folder = NewFolder();
             QRCodeFactory factory = new QRCodeFactory(NoServer, "P01") { StorageType = "F", QRFolderPath = folder };
 
-            Assert.Equal("N", factory.QRStatementEnable);
             Assert.Contains("not enable", factory.SaveQR("x", "M001", new DateTime(2026, 11, 1), new DateTime(2026, 11, 30)));
             Assert.Empty(Directory.GetFileSystemEntries(folder));
+        }
+
+        [Fact]
+        public void UnreachableServerLeavesDefaultsAndEmptyFilter()
+        {
+            QRCodeFactory factory = new QRCodeFactory(NoServer, "P01");
+            Assert.Equal("N", factory.QRStatementEnable);
+            Assert.Equal(300, factory.Length);
+            Assert.Null(factory.GetStmtFilterObj("M001", new DateTime(2026, 11, 1), new DateTime(2026, 11, 30)).member_id);
         }
 
         [Fact]
