@@ -232,11 +232,7 @@ namespace Stubs
                 reader.ReadByte();
                 return reader.ReadByte() == 0 ? null : (object)new DateTime(1900, 1, 1).AddDays(reader.ReadInt32()).AddMilliseconds(reader.ReadInt32() * 10 / 3.0);
             }
-            if (type != 0xE7 && type != 0xA7 && type != 0xA5)
-            {
-                throw new NotSupportedException("type " + type);
-            }
-
+            // nvarchar 0xE7, varchar 0xA7 (with a collation), varbinary 0xA5
             int maxLength = reader.ReadUInt16();
             if (type != 0xA5)
             {
