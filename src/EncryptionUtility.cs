@@ -6,7 +6,7 @@ namespace WebClub.QRLib
 {
     public class EncryptionUtility
     {
-        private static readonly string EncryptionKey = "YOUR_32_CHARACTER_ENCRYPTION_KEY"; // Must be 32 chars for AES-256
+        private static string EncryptionKey => Environment.GetEnvironmentVariable("WEBCLUB_QR_KEY") ?? "YOUR_32_CHARACTER_ENCRYPTION_KEY"; // Must be 32 chars for AES-256
         private static readonly string EncryptionIV = "YOUR_16_CHAR_IV_"; // Must be 16 chars for AES
 
         public static string EncryptString(string plainText)

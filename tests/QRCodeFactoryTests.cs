@@ -72,6 +72,11 @@ namespace WebClub.QRLib.Tests
 
             Assert.NotEqual("M001", cipher);
             Assert.Equal("M001", factory.DecryptString(cipher));
+
+            Environment.SetEnvironmentVariable("WEBCLUB_QR_KEY", "0123456789abcdef0123456789abcdef");
+            Assert.NotEqual(cipher, factory.EncryptString("M001"));
+            Assert.Equal("M001", factory.DecryptString(factory.EncryptString("M001")));
+            Environment.SetEnvironmentVariable("WEBCLUB_QR_KEY", null);
         }
     }
 }
