@@ -146,6 +146,7 @@ namespace WebClub.QRLib
                 // Convert bitmap to byte array
                 Bitmap bimage = new Bitmap(qrCodeAsBitmap);
                 byte[] qrCodeLob = BitmapToBytes(bimage);
+                bimage.Dispose();
 
                 if (StorageType.ToUpper() == "F")
                 {
