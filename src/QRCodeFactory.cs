@@ -189,7 +189,7 @@ namespace WebClub.QRLib
                 {
                     // ================== DATABASE STORAGE ==================
                     SqlParameter[] sqlParam = new SqlParameter[5];
-                    sqlParam[0] = new SqlParameter("@property_id", SqlDbType.VarChar, 5);
+                    sqlParam[0] = new SqlParameter("@property_id", SqlDbType.VarChar, 6);
                     sqlParam[0].Value = property_id;
                     sqlParam[1] = new SqlParameter("@member_id", SqlDbType.VarChar, 12);
                     sqlParam[1].Value = member_id;

@@ -66,6 +66,9 @@ namespace WebClub.QRLib.Tests
             {
                 Assert.Equal("http://localhost:8080/statement?m=2", QRCodeFactoryTests.ReadQR(jpeg));
             }
+
+            new QRCodeFactory(connection, "CLUB01") { QRStatementEnable = "Y" }.SaveQR("x", "M001", new DateTime(2026, 11, 1), new DateTime(2026, 11, 30));
+            Assert.Equal("CLUB01", server.Data.Tables["statement_qr"].Rows[1]["property_id"]);
         }
     }
 }
